@@ -1,0 +1,8 @@
+using DortaVo.Shared;
+
+namespace DortaVo.Traffic.Middleware.Protocols
+{
+    public class FieldCollection : SyncList<FieldBase>
+    {
+    }
+}
