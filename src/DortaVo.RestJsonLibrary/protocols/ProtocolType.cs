@@ -17,7 +17,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
         private const string checkFileName = "C:/templateCheck.txt";
 
         private static Dictionary<String, ProtocolType> ms_loadedTypes = new Dictionary<String, ProtocolType>();
-        internal static String ms_templateDirectory = ResourceAccess.Instance.DataPath(false) + "\\protocoltemplates\\";
+        internal static String ms_templateDirectory = Path.Combine(ResourceAccess.Instance.DataPath(false), "protocoltemplates");
         internal static String ms_userTemplateDirectory = AppConfig.Instance.UserTemplatePath;
         private static IList<FieldBaseInfo> ms_griddableFields = null;
         private static IList<FieldBaseInfo> ms_writeableFields = null;
@@ -79,7 +79,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
          */
         public static IList<ProtocolType> GetAllProtocols()
         {
-            LayerInfo temp = LayerInfo.Layers;
+            IList<LayerInfo> temp = LayerInfo.Layers;
 
             Dictionary<ProtocolType, ProtocolType> cachedTypes = new Dictionary<ProtocolType, ProtocolType>();
             List<ProtocolType> result = new List<ProtocolType>();

@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using TmpGUILib;
+using MultiValue;
 
 namespace DortaVo.Traffic.Middleware.Protocols
 {

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using TmpGUILib;
 using DortaVo.Shared;
 using DortaVo.Shared.Wrappers;
+using MultiValue;
 
 namespace DortaVo.Traffic.Middleware.Protocols
 {

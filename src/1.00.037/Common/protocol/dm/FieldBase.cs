@@ -546,6 +546,11 @@ namespace DortaVo.Traffic.Middleware.Protocols
             }
         }
 
+        public void NotifyChanged(string propertyName)
+        {
+            NotifyChanged(propertyName, null, null);
+        }
+
         public void NotifyChanged(string propertyName, object oldValue, object newValue)
         {
             if (!m_eventsEnabled)

@@ -243,7 +243,7 @@ namespace DortaVo.Traffic2
         public static DortaVo.Traffic.Middleware.Protocols.FieldBaseInfo GetIPv4PriorityField(out DortaVo.Traffic.Middleware.Protocols.ProtocolType foundProtocol)
         {
             foundProtocol = null;
-            DortaVo.Traffic.Middleware.Protocols.ProtocolType[] allProtocols = DortaVo.Traffic.Middleware.Protocols.ProtocolType.GetAllProtocols();
+            IList<DortaVo.Traffic.Middleware.Protocols.ProtocolType> allProtocols = DortaVo.Traffic.Middleware.Protocols.ProtocolType.GetAllProtocols();
             foreach (DortaVo.Traffic.Middleware.Protocols.ProtocolType p in allProtocols)
             {
                 if (p.Name == "IPv4")

@@ -125,6 +125,21 @@ namespace DortaVo.Traffic.Middleware.Protocols {
             }
         }
 
+        /// <summary>
+        /// True when the value set for the current packet removes this protocol from the packet.
+        /// Only a set value can be special, so no function is evaluated here.
+        /// </summary>
+        public bool IsRemoveProtocolValue {
+            get { return MultiValueSet && MVSpecial.RemoveProtocol.Equals(PacketValue); }
+        }
+
+        /// <summary>
+        /// True when the value set for the current packet removes the whole packet.
+        /// </summary>
+        public bool IsRemovePacketValue {
+            get { return MultiValueSet && MVSpecial.RemovePacket.Equals(PacketValue); }
+        }
+
         public ulong ULongPacketValue {
             get {
                 ulong ret = 0;

@@ -9,6 +9,7 @@ using TmpGUILib.SerializeUtil;
 using Ixlevik.RpFramework.Logging;
 using DortaVo.Shared;
 using System.Windows.Forms;
+using MultiValue;
 
 namespace DortaVo.Traffic.Middleware.Protocols {
     /// <summary>
