@@ -379,7 +379,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 
 			// if we are not filling anything in, or at least we don't have anything to fill with
 			if(this.CustomString == null || m_requiredLength == 0)
-				return new byte[0];
+				return new byte[m_requiredLength];
 
 			// first get the bytes from the text in the form of ascii or hex
 			array = Utils.ConvertStrToBytes(this.CustomString);
