@@ -64,9 +64,13 @@ namespace TmpGUILib
             return m_attributes.Contains(name);
         }
 
+        /// <summary>Sets the attribute; a null value leaves the node without it.</summary>
         public void SetAttribute(string name, string value)
         {
-            m_attributes[name] = value ?? string.Empty;
+            if (value == null)
+                m_attributes.Remove(name);
+            else
+                m_attributes[name] = value;
         }
 
         public IxXmlNode FirstChild { get { return m_children.Count > 0 ? m_children[0] : null; } }

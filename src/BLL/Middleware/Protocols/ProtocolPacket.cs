@@ -909,6 +909,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
           Init(pt);
         } catch (ProtocolTemplateFileNotFound ex)
         {
+          LayerInfo.EnsureLoaded();
           pt = ProtocolType.GetProtocolType("custom");
           m_errorLoadingType = true;
           m_loadErrorMessage = "Unable to locate " + ex.FileName + ". Replacing with Placeholder Custom template";
