@@ -1866,7 +1866,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
     /// <returns></returns>
     public Field FindField(int offset)
     {
-      FieldFilderByOffset f = new FieldFilderByOffset(this, offset, 0);
+      FieldFilderByOffset f = new FieldFilderByOffset(this, offset, 1);
       if (f.Fields.Count > 0)
         return f.Fields[0];
 
