@@ -119,11 +119,6 @@ namespace MultiValue
             return Hex(m_bytes).GetHashCode();
         }
 
-        public override string ToString()
-        {
-            return Format(MVValueFormat.eHex);
-        }
-
         internal Numeric ToNumeric()
         {
             byte[] little = new byte[m_bytes.Length + 1];
