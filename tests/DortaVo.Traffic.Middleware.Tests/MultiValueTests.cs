@@ -53,6 +53,7 @@ namespace DortaVo.Traffic.Middleware.Tests
             Assert.Equal(6ul, root.Mesh());
             Assert.True(dst.Meshed);
             Assert.Equal(new[] { "0001000A", "00010014", "0001001E", "0002000A", "00020014", "0002001E" }, Ports(root));
+            Assert.Equal(Ports(root), Ports(new ProtocolPacket(root.Save(eSerializationOptions.kIncludeMultiValues))));
 
             root = Stacks.New("udp");
             Stacks.Payload(root).RequiredLength = 0;
@@ -109,6 +110,12 @@ namespace DortaVo.Traffic.Middleware.Tests
             root.PacketIndex = 2;
             Assert.True(root.PacketRemoved);
             Assert.False(ipv4.ProtocolRemovedFromPacket);
+
+            ProtocolPacket loaded = new ProtocolPacket(root.Save(eSerializationOptions.kIncludeMultiValues));
+            loaded.PacketIndex = 1;
+            Assert.True(loaded.GetProtocols()[1].ProtocolRemovedFromPacket);
+            loaded.PacketIndex = 2;
+            Assert.True(loaded.PacketRemoved);
         }
     }
 }
