@@ -16,7 +16,6 @@ namespace DortaVo.Traffic.Middleware.Tests
             ProtocolPacket root = Stacks.EthIpUdp();
             Stacks.Set(root, "Ethernet.destinationAddress", "00:11:22:33:44:55");
             Stacks.Set(root, "IPv4.dstIp", "10.1.2.3");
-            root.Header.Choose("etherType");
             root.GetProtocols()[1].Header.Choose("priority.tos");
             Stacks.Set(root, "IPv4.precedence", "5");
             Field dst = Stacks.Field(root, "UDP.dstPort");
