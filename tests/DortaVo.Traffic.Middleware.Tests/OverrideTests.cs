@@ -39,6 +39,12 @@ namespace DortaVo.Traffic.Middleware.Tests
             Assert.Equal(new[] { "0x0", "0x1", "0x1", "0x5" },
                 new[] { "reserved", "fragment", "lastFragment", "fragmentOffset" }.Select(n => Text(Stacks.Field(root, "IPv4." + n))));
 
+            ProtocolPacket ipv6 = Stacks.New("ipv6");
+            Assert.True(ipv6.SetCustomOverride(Stacks.Field(ipv6, "IPv6.srcIp").OffsetFromRoot, 256,
+                Seq(256, "0x20010DB8000000000000000000000001FE800000000000000000000000000002"), false));
+            Assert.Equal("0x20010DB8000000000000000000000001", Text(Stacks.Field(ipv6, "IPv6.srcIp")));
+            Assert.Equal("0xFE800000000000000000000000000002", Text(Stacks.Field(ipv6, "IPv6.dstIp")));
+
             Assert.False(root.SetCustomOverride(root.Length + 8, 8, Seq(8, "0x1"), false));
             Assert.Throws<Exception>(() => root.GetProtocols()[1].SetCustomOverride(0, 8, Seq(8, "0x1"), false));
         }

@@ -64,6 +64,11 @@ namespace DortaVo.Traffic.Middleware
             return new BigInteger(value.m_value << shift);
         }
 
+        public static BigInteger operator >>(BigInteger value, int shift)
+        {
+            return new BigInteger(value.m_value >> shift);
+        }
+
         public static BigInteger operator --(BigInteger value)
         {
             return new BigInteger(value.m_value - 1);

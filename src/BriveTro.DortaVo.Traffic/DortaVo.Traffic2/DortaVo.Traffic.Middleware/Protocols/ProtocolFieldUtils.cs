@@ -76,7 +76,7 @@ namespace DortaVo.Traffic2
                 else
                 {
                     DortaVo.Traffic.Middleware.BigInteger valObj = MVConvert.ToBigInteger(val);
-                    return MVConvert.ToMVValue(valObj & this.m_bigMask, this.m_cfg.length);
+                    return MVConvert.ToMVValue((valObj >> this.m_shift) & this.m_bigMask, this.m_cfg.length);
                 }
                 v >>= this.m_shift;
                 v &= this.m_mask;
