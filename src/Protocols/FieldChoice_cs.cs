@@ -249,7 +249,8 @@ namespace DortaVo.Traffic.Middleware.Protocols
 				IxXmlNode root = base.Save(options);
 				
 				root.SetAttribute("subfields", "select");
-				root.SetAttribute("defaultSelect", Type.Default.Name);
+				if (Type.Default != null)
+					root.SetAttribute("defaultSelect", Type.Default.Name);
 				
 				if (Child != null)
 					root.AddChildInBack( Child.Save(options) );

@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Xml;
+using DortaVo.Shared;
 using DortaVo.Traffic.Middleware.Protocols;
 using Xunit;
 
@@ -48,6 +52,21 @@ namespace DortaVo.Traffic.Middleware.Tests
             Assert.Equal(24, Stacks.Field(root, "Custom.data").Length);
             Assert.Equal(16, Stacks.Field(root, "Custom.pad").Length);
             Assert.Equal("01" + "0003" + "112233" + "0000", Stacks.Hex(root.AsByteArray()));
+
+            XmlDocument noLength = new XmlDocument();
+            noLength.LoadXml("<pad/>");
+            Assert.Equal(1, new PaddingFunc(noLength.DocumentElement).GetPadLengthInBits(Stacks.Field(root, "Custom.pad")));
+        }
+
+        [Fact]
+        public void ValueNarrowerThanItsFieldIsRightAligned()
+        {
+            string file = Path.Combine(ResourceAccess.Instance.DataPath(false), "protocoltemplates", "wide-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(file, "<protocol name=\"Wide\" tclName=\"wide\"><field name=\"a\" length=\"48\" dataLength=\"32\" format=\"hex\" defaultValue=\"0x1234\"/></protocol>");
+            ProtocolPacket root = new ProtocolPacket(ProtocolType.GetProtocolType(Path.GetFileName(file)));
+            File.Delete(file);
+            Stacks.Payload(root).RequiredLength = 0;
+            Assert.Equal("000000001234", Stacks.Hex(root.AsByteArray()));
         }
 
         [Fact]

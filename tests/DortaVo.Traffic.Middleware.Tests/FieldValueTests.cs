@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using DortaVo.Traffic.Middleware.Protocols;
 using MultiValue;
@@ -124,12 +125,15 @@ namespace DortaVo.Traffic.Middleware.Tests
         {
             ProtocolPacket root = Stacks.EthIpUdp();
             Field ttl = Stacks.Field(root, "IPv4.ttl");
+            List<string> changed = new List<string>();
+            root.EncapsulationChangedEvent += (sender, arg) => changed.Add(arg.PropertyName);
             ttl.TrackingEnabled = true;
             ttl.UDF = true;
             ttl.EndPoint = eEndpointType.Destination;
             Assert.Equal(new[] { ttl }, root.GetTrackedFields());
             Assert.True(ttl.UDF);
             Assert.Equal(eEndpointType.Destination, ttl.EndPoint);
+            Assert.Contains("EndPoint", changed);
             Assert.False(Stacks.Field(root, "IPv4.version").UDF);
             Assert.True(Stacks.Field(root, "IPv4.reserved").ReadOnly);
             Assert.False(ttl.ReadOnly);

@@ -115,6 +115,8 @@ namespace DortaVo.Traffic.Middleware.Tests
 
             MVValueSequence wide = ProtocolFieldUtil.SplitMV(Seq(64, "0x1122334455667788"), new MVConfig(MVValueFormat.eHex, 48), 0, 64, 48);
             Assert.Equal("0x112233445566", wide.GetValue(0).Format(MVValueFormat.eHex));
+            MVValueSequence whole = ProtocolFieldUtil.SplitMV(Seq(64, "0x1122334455667788"), new MVConfig(MVValueFormat.eHex, 64), 0, 64, 64);
+            Assert.Equal("0x1122334455667788", whole.GetValue(0).Format(MVValueFormat.eHex));
         }
 
         [Fact]

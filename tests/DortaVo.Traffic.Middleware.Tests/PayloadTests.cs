@@ -29,7 +29,7 @@ namespace DortaVo.Traffic.Middleware.Tests
         public void UserDefinedPatternIsTextOrHexRepeatedOrNot()
         {
             Assert.Equal("686921" + "0000000000", Bytes(DataPattern.ePayloadTypes.UserDefined, "hi!", false, 8));
-            Assert.Equal("686921" + "686921" + "0000", Bytes(DataPattern.ePayloadTypes.UserDefined, "hi!", true, 8));
+            Assert.Equal("686921" + "686921" + "6869", Bytes(DataPattern.ePayloadTypes.UserDefined, "hi!", true, 8));
             Assert.Equal("CAFECAFE", Bytes(DataPattern.ePayloadTypes.UserDefined, "0xCAFE", true, 4));
             Assert.Equal("CA", Bytes(DataPattern.ePayloadTypes.UserDefined, "CAFE", false, 1));
             Assert.Equal("000000", Bytes(DataPattern.ePayloadTypes.UserDefined, "", true, 3));

@@ -40,6 +40,8 @@ namespace DortaVo.Traffic.Middleware.Tests
             Assert.Same(skeleton, ProtocolSkeleton.GetSkeleton(second));
             Assert.Same(skeleton, ProtocolSkeleton.GetSkeleton(new ProtocolKey(second)));
             Assert.Equal(skeleton.Key, skeleton.GetOwnKey());
+            ProtocolPacket plain = Stacks.EthIpUdp();
+            Assert.Equal(new ProtocolKey(plain), new ProtocolKey(new ProtocolPacket(plain.Save(eSerializationOptions.kIncludeMultiValues))));
 
             List<ProtocolDifference> differences = skeleton.GetDifferences(second);
             Assert.Equal(new[] { ProtocolDifference.RxId, ProtocolDifference.TgId, ProtocolDifference.FdId, ProtocolDifference.FieldTrackerId },

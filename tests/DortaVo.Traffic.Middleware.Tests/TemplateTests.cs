@@ -120,9 +120,12 @@ namespace DortaVo.Traffic.Middleware.Tests
         {
             using (UserTemplates user = new UserTemplates())
             {
-                string file = user.Write("<protocol name=\"Mine\" tclName=\"mine\"><field name=\"a\" length=\"8\"/></protocol>");
+                string file = user.Write("<protocol name=\"Mine\" tclName=\"mine\"><lookup value=\"7\" lookupName=\"mine\"/><field name=\"a\" length=\"8\"/></protocol>");
                 Assert.NotEmpty(LayerInfo.Layers);
                 ProtocolType mine = ProtocolType.GetProtocolType(file);
+                int lookup;
+                Assert.True(mine.GetLookupValue("mine", out lookup));
+                Assert.Equal(7, lookup);
                 Assert.Equal(8, mine.Header.GetFieldLength());
 
                 user.Write("<protocol name=\"Mine\" tclName=\"mine\"><field name=\"a\" length=\"16\"/></protocol>", file);

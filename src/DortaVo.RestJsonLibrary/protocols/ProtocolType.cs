@@ -83,6 +83,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 
             Dictionary<ProtocolType, ProtocolType> cachedTypes = new Dictionary<ProtocolType, ProtocolType>();
             List<ProtocolType> result = new List<ProtocolType>();
+            lock (ms_lock)
             foreach (ProtocolType type in ms_loadedTypes.Values)
             {
                 if (!cachedTypes.ContainsKey(type))
@@ -183,6 +184,8 @@ namespace DortaVo.Traffic.Middleware.Protocols
         /// </summary>
         public static void LogTotalErrorCount()
         {
+            ProtocolType.totalErrorCount += ProtocolType.validatorErrorCount;
+            ProtocolType.validatorErrorCount = 0;
             using (System.IO.StreamWriter file = new System.IO.StreamWriter(checkFileName, true))
             {
                 file.WriteLine("-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x-x");
@@ -294,7 +297,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
                     }
                 case MVValueFormat.vfIPv6:
                     {
-                        if (defVal.Split(':').Length != 8 && defVal.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries).Length != 2 && defVal != "0")
+                        if (defVal.Split(':').Length != 8 && defVal.Split(new string[] { "::" }, StringSplitOptions.None).Length != 2 && defVal != "0")
                         {
                             return "Incorrect format";
                         }
@@ -756,6 +759,10 @@ namespace DortaVo.Traffic.Middleware.Protocols
 
         public bool GetLookupValue(String name, out Int32 result)
         {
+            if (!m_loaded)
+            {
+                Load();
+            }
             return m_lookupValues.TryGetValue(name, out result);
         }
 

@@ -224,7 +224,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 				ProtocolPacket pack;
 				int len;
 
-				using (new ReaderLock(SyncRoot))
+				using (new WriterLock(SyncRoot))
 				{
 					if (Parent != null)
 					{
@@ -270,7 +270,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 
 			ProtocolPacket pack;
 
-			using (new ReaderLock(SyncRoot))
+			using (new WriterLock(SyncRoot))
 			{
 				if (Parent != null)
 				{
@@ -364,10 +364,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 			{
 				writer.Write("payload");
 				writer.Write((int)m_payloadType);
-				if (m_customString != null)
-				{
-					writer.Write(m_customString);
-				}
+				writer.Write(m_customString ?? String.Empty);
 				writer.Write(m_requiredLength);
 				writer.Write(m_repeat);
 			}
@@ -407,10 +404,10 @@ namespace DortaVo.Traffic.Middleware.Protocols
 				// avoid a divide by zero if the user screwed something up
 				if(nArrayLen == 0) return retArray;
 
-				for(int i = 0; i < retArray.Length / nArrayLen; ++i) // go in increments
+				for(int i = 0; i * nArrayLen < retArray.Length; ++i) // go in increments
 				{
 					// copy the array into the return
-					array.CopyTo(retArray, i * nArrayLen); // until there finishes
+					System.Array.Copy(array, 0, retArray, i * nArrayLen, Math.Min(nArrayLen, retArray.Length - i * nArrayLen)); // until there finishes
 					// filling the entire return array
 				}
 			}

@@ -287,7 +287,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
     {
       get
       {
-        using (new ReaderLock(SyncRoot))
+        using (new WriterLock(SyncRoot))
         {
           if (m_id == Guid.Empty)
             m_id = Guid.NewGuid();
@@ -367,9 +367,9 @@ namespace DortaVo.Traffic.Middleware.Protocols
       foreach (ProtocolPacket protocol in protocols)
         protocol.m_packetIndex = index;
 
-      m_packetValid = false;
-      m_lengthValid = false;
-      m_offsetValid = false;
+      p.m_packetValid = false;
+      p.m_lengthValid = false;
+      p.m_offsetValid = false;
     }
 
     /// <summary>
@@ -926,6 +926,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 
         bool inFooterPart = false;
         m_dynamicFieldTrackers = null;
+        m_instanceLookups.Clear();
         foreach (IxXmlNode child in root.ChildrenSafe)
         {
           if (FieldBaseInfo.IsFieldBaseNode(child.NodeName))
@@ -1211,6 +1212,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
           if (!result)
             break;
         }
+        if (result)
         foreach (InstanceLookup lookup in m_instanceLookups)
         {
           result = callback(lookup);
@@ -2217,7 +2219,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
       private bool _FieldFinder(FieldBase i_obj)
       {
         if (i_obj.Protocol != m_protocol)
-          return false;
+          return true;
 
         if (
             (m_fullId && i_obj.Type.Id == m_name) ||
@@ -2246,7 +2248,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
       private bool _FieldFinder(FieldBase i_obj)
       {
         if (i_obj.Protocol != m_protocol)
-          return false;
+          return true;
 
         if (i_obj.Type.Id.EndsWith(m_name))
         {

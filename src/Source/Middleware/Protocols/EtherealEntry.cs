@@ -110,7 +110,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 				if (!paramItr.MoveNext())
 					return false;
 
-				if (XmlNodeType.Element != protArg.NodeType && XmlNodeType.Element != ((XmlNode)(paramItr.Current)).NodeType)
+				if (XmlNodeType.Element != protArg.NodeType || XmlNodeType.Element != ((XmlNode)(paramItr.Current)).NodeType)
 					return false;
 
 				XmlElement protArgElem = protArg as XmlElement;

@@ -116,9 +116,9 @@ namespace DortaVo.Traffic.Middleware.Protocols
 		/// <param name="node">The xml element.</param>
 		public PaddingFunc(XmlElement node)
 		{
-			int.TryParse(IxXmlNode.Intern(node.GetAttribute("padLength")), out m_padLength);
-			int.TryParse(IxXmlNode.Intern(node.GetAttribute("wordSize")), out m_wordSize);
-			int.TryParse(IxXmlNode.Intern(node.GetAttribute("addOffset")), out m_addOffset);
+			if (!int.TryParse(IxXmlNode.Intern(node.GetAttribute("padLength")), out m_padLength)) m_padLength = 1;
+			if (!int.TryParse(IxXmlNode.Intern(node.GetAttribute("wordSize")), out m_wordSize)) m_wordSize = 1;
+			if (!int.TryParse(IxXmlNode.Intern(node.GetAttribute("addOffset")), out m_addOffset)) m_addOffset = 1;
 			bool.TryParse(IxXmlNode.Intern(node.GetAttribute("ignoreLength")), out m_ignoreLength);
 		}
 

@@ -49,10 +49,13 @@ namespace DortaVo.Traffic.Middleware.Protocols
         internal static LayerInfo GetLayer(ProtocolType protocol)
         {
             LayerInfo res = null;
-            if (!ms_loaded)
-                EnsureLoaded();
+            lock (ms_lock)
+            {
+                if (!ms_loaded)
+                    EnsureLoaded();
 
-            ms_protocolLayer.TryGetValue(protocol.TemplateName, out res);
+                ms_protocolLayer.TryGetValue(protocol.TemplateName, out res);
+            }
             return res;
         }
 

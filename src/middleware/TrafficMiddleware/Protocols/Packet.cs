@@ -188,7 +188,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
                     if (buffer.Length < minLength)
                     {
                         byte[] extendedBuffer = new byte[minLength];
-                        buffer.CopyTo(extendedBuffer, 0);
+                        buffer.CopyTo(extendedBuffer, minLength - buffer.Length);
                         buffer = extendedBuffer;
                     }
 

@@ -47,7 +47,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
             get
             {
                 Guid result;
-                using (new ReaderLock(SyncRoot))
+                using (new WriterLock(SyncRoot))
                 {
                     if ((Guid)m_id == Guid.Empty)
                     {
@@ -371,7 +371,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Type.GetHashCode();
         }
 
         public virtual bool ForeachFieldBase(ForeachFieldHandler callback)

@@ -21,7 +21,7 @@ namespace DortaVo.Traffic2
         public ShiftAndMask(int shiftBits, int maskBits, MultiValue.MVConfig cfg)
         {
             this.m_shift = shiftBits;
-            this.m_mask = (((ulong)1) << maskBits) - 1;
+            this.m_mask = maskBits >= 64 ? ulong.MaxValue : (((ulong)1) << maskBits) - 1;
             this.m_cfg = cfg;
             this.m_bigMask = new DortaVo.Traffic.Middleware.BigInteger(1);
             m_bigMask <<= maskBits;

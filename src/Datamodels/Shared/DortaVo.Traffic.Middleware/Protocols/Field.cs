@@ -409,15 +409,18 @@ namespace DortaVo.Traffic.Middleware.Protocols {
                 }
             }
             set {
+                eEndpointType oldVal;
+                eEndpointType newVal;
                 using (WriterLock w = new WriterLock(SyncRoot)) {
                     if (this.EndPoint == value) {
                         return;
                     }
                     this.Isolate();
-                    eEndpointType oldVal = this.Data.endpoint;
-                    eEndpointType newVal = value;
+                    oldVal = this.Data.endpoint;
+                    newVal = value;
                     Data.endpoint = value;
                 }
+                NotifyChanged("EndPoint", oldVal, newVal);
             }
         }
 

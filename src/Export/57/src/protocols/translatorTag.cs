@@ -102,12 +102,15 @@ namespace DortaVo.Traffic.Middleware.Protocols
 
 		public TmpGUILib.IxXmlNode GetInnerXml()
 		{
-			if (Fields.Count > 0)
-				return Fields[0].Save(eSerializationOptions.kIncludeMultiValues);
+			using (new ReaderLock(SyncRoot))
+			{
+				if (Fields.Count > 0)
+					return Fields[0].Save(eSerializationOptions.kIncludeMultiValues);
 
-			if (m_innerXml != null)
-                return m_innerXml.Clone();
-			return null;
+				if (m_innerXml != null)
+					return m_innerXml.Clone();
+				return null;
+			}
 		}
 	};
 }
