@@ -7,6 +7,7 @@ using System;
 using System.Windows.Forms;
 using TmpGUILib;
 using DortaVo.Traffic.Middleware;
+using DortaVo.Traffic.Middleware.Protocols;
 using MultiValue;
 using DortaVo.Shared;
 namespace DortaVo.Traffic2
@@ -15,15 +16,15 @@ namespace DortaVo.Traffic2
     {
         private bool m_enter;
         private int m_shift;
-        private DortaVo.Traffic.Middleware.BigInteger m_bigMask;
+        private BigInteger m_bigMask;
         private ulong m_mask;
-        private MultiValue.MVConfig m_cfg;
-        public ShiftAndMask(int shiftBits, int maskBits, MultiValue.MVConfig cfg)
+        private MVConfig m_cfg;
+        public ShiftAndMask(int shiftBits, int maskBits, MVConfig cfg)
         {
             this.m_shift = shiftBits;
             this.m_mask = maskBits >= 64 ? ulong.MaxValue : (((ulong)1) << maskBits) - 1;
             this.m_cfg = cfg;
-            this.m_bigMask = new DortaVo.Traffic.Middleware.BigInteger(1);
+            this.m_bigMask = new BigInteger(1);
             m_bigMask <<= maskBits;
             --m_bigMask;
         }
@@ -33,9 +34,9 @@ namespace DortaVo.Traffic2
             this.m_enter = true;
         }
 
-        public override void DescentInfo_Parent(MultiValue.MVValueSequence parentSeq)
+        public override void DescentInfo_Parent(MVValueSequence parentSeq)
         {
-            if (parentSeq is MultiValue.MVNest || parentSeq is MultiValue.MVLimit)
+            if (parentSeq is MVNest || parentSeq is MVLimit)
             {
                 this.m_enter = false;
             }
@@ -53,61 +54,61 @@ namespace DortaVo.Traffic2
         {
             return this.m_enter;
         }
-        public MultiValue.MVValue Convert(MultiValue.MVValue val)
+        public MVValue Convert(MVValue val)
         {
-            if (val is MultiValue.MVInt32)
+            if (val is MVInt32)
             {
-                uint v = (val as MultiValue.MVInt32).GetAsUInt();
+                uint v = (val as MVInt32).GetAsUInt();
                 v >>= this.m_shift;
                 v &= (uint)this.m_mask;
-                return new MultiValue.MVInt32(v);
+                return new MVInt32(v);
             }
             else
             {
                 ulong v;
-                if (val is MultiValue.MVInt48)
+                if (val is MVInt48)
                 {
-                    v = (val as MultiValue.MVInt48).GetAsULong();
+                    v = (val as MVInt48).GetAsULong();
                 }
-                else if (val is MultiValue.MVInt64)
+                else if (val is MVInt64)
                 {
-                    v = (val as MultiValue.MVInt64).GetAsULong();
+                    v = (val as MVInt64).GetAsULong();
                 }
                 else
                 {
-                    DortaVo.Traffic.Middleware.BigInteger valObj = MVConvert.ToBigInteger(val);
+                    BigInteger valObj = MVConvert.ToBigInteger(val);
                     return MVConvert.ToMVValue((valObj >> this.m_shift) & this.m_bigMask, this.m_cfg.length);
                 }
                 v >>= this.m_shift;
                 v &= this.m_mask;
                 if (this.m_cfg.length <= 32)
                 {
-                    return new MultiValue.MVInt32((uint)v);
+                    return new MVInt32((uint)v);
                 }
                 else if (this.m_cfg.length <= 48)
                 {
-                    return new MultiValue.MVInt48(v);
+                    return new MVInt48(v);
                 }
                 else
                 {
-                    return new MultiValue.MVInt64(v);
+                    return new MVInt64(v);
                 }
             }
         }
-        public override MultiValue.MVValueSequence Postmap(MultiValue.MVValueSequence seq)
+        public override MVValueSequence Postmap(MVValueSequence seq)
         {
-            if(!(seq is MultiValue.MVArray || seq is MultiValue.MVCounter ||
-                seq is MultiValue.MVNest || seq is MultiValue.MVLimit))
+            if(!(seq is MVArray || seq is MVCounter ||
+                seq is MVNest || seq is MVLimit))
             {
                 return seq;
             }
             if(seq.IsConst())
             {
-                MultiValue.MVValue value = this.Convert(seq.GetValue(0));
-                return new MultiValue.MVCounter(value, value.GetZero(), seq.GetCount(), seq.GetId(0), this.m_cfg);
+                MVValue value = this.Convert(seq.GetValue(0));
+                return new MVCounter(value, value.GetZero(), seq.GetCount(), seq.GetId(0), this.m_cfg);
             }
-            MultiValue.MVValueSequenceEnumerator enumerator = seq.GetSubsetEnumerator(0, seq.GetCount());
-            MultiValue.MVSequenceBuilder builder = new MultiValue.MVSequenceBuilder(this.m_cfg);
+            MVValueSequenceEnumerator enumerator = seq.GetSubsetEnumerator(0, seq.GetCount());
+            MVSequenceBuilder builder = new MVSequenceBuilder(this.m_cfg);
             while (enumerator.MoveNext())
             {
                 builder.Add(this.Convert(enumerator.Current), enumerator.TrafficId);
@@ -118,7 +119,7 @@ namespace DortaVo.Traffic2
 
     public class ProtocolFieldUtil
 	{
-        public static DortaVo.Traffic.Middleware.Protocols.FieldBase FindField(DortaVo.Traffic.Middleware.Protocols.FieldBase field, string id)
+        public static FieldBase FindField(FieldBase field, string id)
         {
             if (field == null)
             {
@@ -132,43 +133,43 @@ namespace DortaVo.Traffic2
             {
                 return null;
             }
-            if (field is DortaVo.Traffic.Middleware.Protocols.FieldStruct)
+            if (field is FieldStruct)
             {
-                DortaVo.Traffic.Middleware.Protocols.FieldStruct fieldStruct1 = field as DortaVo.Traffic.Middleware.Protocols.FieldStruct;
-                using (new ReaderLock(fieldStruct1))
+                FieldStruct fieldStruct = field as FieldStruct;
+                using (new ReaderLock(fieldStruct))
                 {
-                    foreach (DortaVo.Traffic.Middleware.Protocols.FieldBase fieldBase in fieldStruct1.Fields)
+                    foreach (FieldBase fieldBase in fieldStruct.Fields)
                     {
-                        DortaVo.Traffic.Middleware.Protocols.FieldBase fieldBase1 = FindField(fieldBase, id);
-                        if (fieldBase1 != null)
+                        FieldBase found = FindField(fieldBase, id);
+                        if (found != null)
                         {
-                            return fieldBase1;
+                            return found;
                         }
                     }
                 }
             }
-            if (field is DortaVo.Traffic.Middleware.Protocols.FieldChoice)
+            if (field is FieldChoice)
             {
-                return FindField((field as DortaVo.Traffic.Middleware.Protocols.FieldChoice).Child, id);
+                return FindField((field as FieldChoice).Child, id);
             }
             return null;
         }
-		public static DortaVo.Traffic.Middleware.Protocols.Field[] GetAvailableFields(DortaVo.Traffic.Middleware.Protocols.FieldBase root, string id)
+		public static Field[] GetAvailableFields(FieldBase root, string id)
 		{
-			List<DortaVo.Traffic.Middleware.Protocols.Field> list = new List<DortaVo.Traffic.Middleware.Protocols.Field>();
-			DortaVo.Traffic.Middleware.Protocols.FieldBase fieldBase = ProtocolFieldUtil.FindField(root, id);
-			if (fieldBase is DortaVo.Traffic.Middleware.Protocols.Field)
+			List<Field> list = new List<Field>();
+			FieldBase fieldBase = ProtocolFieldUtil.FindField(root, id);
+			if (fieldBase is Field)
 			{
-				list.Add(fieldBase as DortaVo.Traffic.Middleware.Protocols.Field);
+				list.Add(fieldBase as Field);
 			}
-			if (fieldBase is DortaVo.Traffic.Middleware.Protocols.FieldStruct)
+			if (fieldBase is FieldStruct)
 			{
-				DortaVo.Traffic.Middleware.Protocols.FieldStruct fieldStruct1 = fieldBase as DortaVo.Traffic.Middleware.Protocols.FieldStruct;
-				using (new ReaderLock(fieldStruct1.Fields.SyncRoot))
+				FieldStruct fieldStruct = fieldBase as FieldStruct;
+				using (new ReaderLock(fieldStruct.Fields.SyncRoot))
 				{
-					foreach (DortaVo.Traffic.Middleware.Protocols.FieldBase fieldBase1 in fieldStruct1.Fields)
+					foreach (FieldBase child in fieldStruct.Fields)
 					{
-						DortaVo.Traffic.Middleware.Protocols.Field fld = fieldBase1 as DortaVo.Traffic.Middleware.Protocols.Field;
+						Field fld = child as Field;
 						if (fld != null)
 						{
 							if (fld.Type.Configurable)
@@ -181,54 +182,54 @@ namespace DortaVo.Traffic2
 			}
 			return list.ToArray();
 		}
-        public static DortaVo.Traffic.Middleware.Protocols.FieldBaseInfo FindFieldInfo(DortaVo.Traffic.Middleware.Protocols.FieldBaseInfo @field, string id)
+        public static FieldBaseInfo FindFieldInfo(FieldBaseInfo field, string id)
         {
-            if (@field == null)
+            if (field == null)
             {
                 return null;
             }
-            if (@field.Id == id)
+            if (field.Id == id)
             {
-                return @field;
+                return field;
             }
-            if (!id.StartsWith(@field.Id))
+            if (!id.StartsWith(field.Id))
             {
                 return null;
             }
-            if (@field is DortaVo.Traffic.Middleware.Protocols.FieldContainerInfo)
+            if (field is FieldContainerInfo)
             {
-                DortaVo.Traffic.Middleware.Protocols.FieldContainerInfo fieldContainerInfo = @field as DortaVo.Traffic.Middleware.Protocols.FieldContainerInfo;
-                foreach (DortaVo.Traffic.Middleware.Protocols.FieldBaseInfo fieldBaseInfo in fieldContainerInfo.Fields)
+                FieldContainerInfo fieldContainerInfo = field as FieldContainerInfo;
+                foreach (FieldBaseInfo fieldBaseInfo in fieldContainerInfo.Fields)
                 {
-                    DortaVo.Traffic.Middleware.Protocols.FieldBaseInfo fieldBaseInfo1 = FindFieldInfo(fieldBaseInfo, id);
-                    if (fieldBaseInfo1 != null)
+                    FieldBaseInfo found = FindFieldInfo(fieldBaseInfo, id);
+                    if (found != null)
                     {
-                        return fieldBaseInfo1;
+                        return found;
                     }
                 }
             }
             return null;
         }
-        public static DortaVo.Traffic.Middleware.Protocols.FieldInfo[] GetAvailableFieldInfos(DortaVo.Traffic.Middleware.Protocols.FieldBaseInfo root, string id)
+        public static FieldInfo[] GetAvailableFieldInfos(FieldBaseInfo root, string id)
         {
-            List<DortaVo.Traffic.Middleware.Protocols.FieldInfo> fieldInfos = new List<DortaVo.Traffic.Middleware.Protocols.FieldInfo>();
-            DortaVo.Traffic.Middleware.Protocols.FieldBaseInfo fieldBaseInfo = FindFieldInfo(root, id);
-            if (fieldBaseInfo is DortaVo.Traffic.Middleware.Protocols.FieldInfo)
+            List<FieldInfo> fieldInfos = new List<FieldInfo>();
+            FieldBaseInfo fieldBaseInfo = FindFieldInfo(root, id);
+            if (fieldBaseInfo is FieldInfo)
             {
-                DortaVo.Traffic.Middleware.Protocols.FieldInfo fieldInfo = fieldBaseInfo as DortaVo.Traffic.Middleware.Protocols.FieldInfo;
+                FieldInfo fieldInfo = fieldBaseInfo as FieldInfo;
                 if (fieldInfo != null)
                 {
                     if (fieldInfo.Configurable)
                     {
-                        fieldInfos.Add((DortaVo.Traffic.Middleware.Protocols.FieldInfo)fieldBaseInfo);
+                        fieldInfos.Add(fieldInfo);
                     }
                 }
             }
-            if (fieldBaseInfo is DortaVo.Traffic.Middleware.Protocols.FieldContainerInfo)
+            if (fieldBaseInfo is FieldContainerInfo)
             {
-                foreach (DortaVo.Traffic.Middleware.Protocols.FieldBaseInfo fieldBaseInfo1 in (fieldBaseInfo as DortaVo.Traffic.Middleware.Protocols.FieldContainerInfo).Fields)
+                foreach (FieldBaseInfo child in (fieldBaseInfo as FieldContainerInfo).Fields)
                 {
-                    DortaVo.Traffic.Middleware.Protocols.FieldInfo fieldInfo = fieldBaseInfo1 as DortaVo.Traffic.Middleware.Protocols.FieldInfo;
+                    FieldInfo fieldInfo = child as FieldInfo;
                     if (fieldInfo != null)
                     {
                         if (fieldInfo.Configurable)
@@ -240,15 +241,15 @@ namespace DortaVo.Traffic2
             }
             return fieldInfos.ToArray();
         }
-        public static DortaVo.Traffic.Middleware.Protocols.FieldBaseInfo GetIPv4PriorityField(out DortaVo.Traffic.Middleware.Protocols.ProtocolType foundProtocol)
+        public static FieldBaseInfo GetIPv4PriorityField(out ProtocolType foundProtocol)
         {
             foundProtocol = null;
-            IList<DortaVo.Traffic.Middleware.Protocols.ProtocolType> allProtocols = DortaVo.Traffic.Middleware.Protocols.ProtocolType.GetAllProtocols();
-            foreach (DortaVo.Traffic.Middleware.Protocols.ProtocolType p in allProtocols)
+            IList<ProtocolType> allProtocols = ProtocolType.GetAllProtocols();
+            foreach (ProtocolType p in allProtocols)
             {
                 if (p.Name == "IPv4")
                 {
-                    foreach (DortaVo.Traffic.Middleware.Protocols.FieldBaseInfo fieldBaseInfo in p.Header.Fields)
+                    foreach (FieldBaseInfo fieldBaseInfo in p.Header.Fields)
                     {
                         if (fieldBaseInfo.Id == "IPv4.header.priority")
                         {
@@ -261,7 +262,7 @@ namespace DortaVo.Traffic2
             return null;
         }
 
-		public static void ExecuteFieldCommand(DortaVo.Traffic.Middleware.Protocols.Field field, ValueInfo value)
+		public static void ExecuteFieldCommand(Field field, ValueInfo value)
 		{
 			if (!value.Properties.IsCommand)
 			{
@@ -277,9 +278,9 @@ namespace DortaVo.Traffic2
 					break;
 			}
 		}
-        public static void SetProperties(ValueInfo info, DortaVo.Traffic.Middleware.Protocols.FieldBase ifield)
+        public static void SetProperties(ValueInfo info, FieldBase ifield)
         {
-            DortaVo.Traffic.Middleware.Protocols.Field field = ifield as DortaVo.Traffic.Middleware.Protocols.Field;
+            Field field = ifield as Field;
             if (field == null)
             {
                 return;
@@ -289,17 +290,17 @@ namespace DortaVo.Traffic2
             info.Properties.SupportAuto = field.Type.HasFunction;
         }
 
-        public static int GetIndexToInsertField(DortaVo.Traffic.Middleware.Protocols.FieldBase fld)
+        public static int GetIndexToInsertField(FieldBase fld)
         {
-            DortaVo.Traffic.Middleware.Protocols.FieldStruct rs = fld.Parent as DortaVo.Traffic.Middleware.Protocols.FieldStruct;
+            FieldStruct rs = fld.Parent as FieldStruct;
             if (rs == null)
             {
                 return 0;
             }
-            DortaVo.Traffic.Middleware.Protocols.FieldCollection fldColl = rs.Fields;
+            FieldCollection fldColl = rs.Fields;
             return GetIndexToInsertField(fldColl, fld);
         }
-        public static int GetIndexToInsertField(DortaVo.Traffic.Middleware.Protocols.FieldCollection coll, DortaVo.Traffic.Middleware.Protocols.FieldBase fld)
+        public static int GetIndexToInsertField(FieldCollection coll, FieldBase fld)
         {
             using (new ReaderLock(coll.SyncRoot))
             {
@@ -340,19 +341,19 @@ namespace DortaVo.Traffic2
             return 0;
         }
 
-        public static MultiValue.MVValueSequence SplitMV(MultiValue.MVValueSequence seq, MultiValue.MVConfig cfg, int offset,
+        public static MVValueSequence SplitMV(MVValueSequence seq, MVConfig cfg, int offset,
             int length, int destLength)
 		{
            	ShiftAndMask shiftAndMask = new ShiftAndMask(length - destLength - offset, destLength, cfg);
             if (seq.IsConst())
             {
-                MultiValue.MVValue val = shiftAndMask.Convert(seq.GetValue(0));
+                MVValue val = shiftAndMask.Convert(seq.GetValue(0));
                 return new MVCounter(val, val.GetZero(), 1, "", cfg);
             }
             seq = seq.RemapSequences(shiftAndMask);
             if (seq.IsConst())
             {
-                MultiValue.MVValue val = seq.GetValue(0);
+                MVValue val = seq.GetValue(0);
                 return new MVCounter(val, val.GetZero(), 1, "", cfg);
             }
             return seq;
