@@ -5,7 +5,7 @@ using DortaVo.Shared;
 
 namespace DortaVo.Traffic.Middleware.Protocols
 {
-    public class AtmL2HeaderInfo : DortaVo.Traffic.Middleware.Protocols.FieldStructInfo
+    public class AtmL2HeaderInfo : FieldStructInfo
     {
         private Dictionary<string, string> m_attributes = new Dictionary<string, string>();
 

@@ -44,5 +44,5 @@ namespace DortaVo.Traffic.Middleware.Protocols
 			OldValue = oldValue;
 			NewValue = newValue;
 		}
-	} // end of class EncapsulationChangedArgChangedArg
+	} // end of class EncapsulationChangedArg
 }

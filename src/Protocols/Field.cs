@@ -890,9 +890,7 @@ namespace DortaVo.Traffic.Middleware.Protocols {
                         endpoint = eEndpointType.Destination;
                     }
 
-                    IxXmlNode child;
-                    foreach (IxXmlNode cur in root.ChildrenSafe) {
-                        child = cur as IxXmlNode;
+                    foreach (IxXmlNode child in root.ChildrenSafe) {
                         if (child.NodeName == "value") {
                             value = GetMVValueSequence(child.Text);
                             //We currently only support single links
@@ -1247,7 +1245,7 @@ namespace DortaVo.Traffic.Middleware.Protocols {
             }
 
             if (copyFrom == null) {
-                throw new Exception(("Copy from simple field not found!"));
+                throw new Exception("Copy from simple field not found!");
             }
 
             Field that = copyFrom as Field;
@@ -1255,18 +1253,18 @@ namespace DortaVo.Traffic.Middleware.Protocols {
             if (that.MVLength != this.MVLength) {
                 MVConfig config = new MVConfig(Type.MVFormat, this.MVLength);
                 MVSequenceBuilder builder = new MVSequenceBuilder(config);
-                int byteDifference = this.MVLength - that.MVLength;
+                int bitDifference = this.MVLength - that.MVLength;
                 for (ulong i = 0, iMax = seq.GetCount(); i < iMax; ++i) {
                     MVInt32 val = seq.GetValue(i) as MVInt32;
                     if (val == null) {
-                        throw new Exception(("Only integer fields supported!"));
+                        throw new Exception("Only integer fields supported!");
                     }
                     uint ret = val.GetAsUInt();
-                    if (byteDifference > 0) {
-                        ret = ret << byteDifference;
+                    if (bitDifference > 0) {
+                        ret = ret << bitDifference;
                     }
                     else {
-                        ret = ret >> (-byteDifference);
+                        ret = ret >> (-bitDifference);
                     }
                     builder.Add(new MVInt32(ret), String.Empty);
                 }

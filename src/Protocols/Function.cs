@@ -619,5 +619,5 @@ namespace DortaVo.Traffic.Middleware.Protocols
 			wordCountElement.SetAttribute("wordSize", m_wordSize.ToString());
 			return wordCountElement;
 		}
-	} // end of class WordCountFun
+	} // end of class WordCountFunc
 }

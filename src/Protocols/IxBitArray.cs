@@ -68,5 +68,5 @@ namespace DortaVo.Traffic.Middleware.Protocols
 			return i;
 		} // end of static method CopyBits
 
-	} // end of class BitArray
+	} // end of class IxBitArray
 }

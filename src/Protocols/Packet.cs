@@ -192,14 +192,13 @@ namespace DortaVo.Traffic.Middleware.Protocols
                         buffer = extendedBuffer;
                     }
 
-                    int extraBits = 0;
-                    extraBits = buffer.Length * 8 - field.Length;
+                    int extraBits = buffer.Length * 8 - field.Length;
 
                     m_currentBitOffset += IxBitArray.CopyBits(m_array, index, buffer, extraBits + startOffset, length);
                 }
                 else
                 {
-                    m_currentBitOffset += (int)length;
+                    m_currentBitOffset += length;
                 }
             }
 

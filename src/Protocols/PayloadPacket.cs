@@ -435,7 +435,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 			byte[] array = new byte[m_requiredLength];
 
 			// 65535 is the high end of the ushort
-			ushort value = 65535;
+			ushort value = ushort.MaxValue;
 
 			for(int i = 0; i < array.Length;)
 			{

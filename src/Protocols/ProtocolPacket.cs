@@ -1169,9 +1169,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
     /// <returns></returns>
     public IxXmlNode GetAsIxXmlNode(eSerializationOptions options)
     {
-      IxXmlNode root = Save(options);
-
-      return root;
+      return Save(options);
     }
 
     /// <summary>
@@ -1268,7 +1266,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
         foreach (ProtocolPacket p in protocols)
           list.Add(p.Id);
 
-        IdsGetter f = new IdsGetter(this, list);
+        new IdsGetter(this, list);
         
         return list;
       }
@@ -1287,7 +1285,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
         if (m_fieldsMap == null)
         {
           m_fieldsMap = new Dictionary<Guid, FieldBase>();
-          FieldFinder fg = new FieldFinder(this, Guid.Empty);
+          new FieldFinder(this, Guid.Empty);
         }
 
         m_fieldsMap.TryGetValue(id, out fb);
@@ -1831,14 +1829,14 @@ namespace DortaVo.Traffic.Middleware.Protocols
       return false;
     }
 
-    class FieldFilderByOffset
+    class FieldFinderByOffset
     {
       private int m_start;
       private int m_end;
 
       internal List<Field> Fields = new List<Field>();
 
-      internal FieldFilderByOffset(ProtocolPacket protocol, int offset,
+      internal FieldFinderByOffset(ProtocolPacket protocol, int offset,
         int length)
       {
         m_start = offset;
@@ -1868,7 +1866,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
     /// <returns></returns>
     public Field FindField(int offset)
     {
-      FieldFilderByOffset f = new FieldFilderByOffset(this, offset, 1);
+      FieldFinderByOffset f = new FieldFinderByOffset(this, offset, 1);
       if (f.Fields.Count > 0)
         return f.Fields[0];
 
@@ -1883,7 +1881,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
     /// <returns></returns>
     public IList<Field> FindFields(int offset, int length)
     {
-      FieldFilderByOffset f = new FieldFilderByOffset(this, offset, length);
+      FieldFinderByOffset f = new FieldFinderByOffset(this, offset, length);
       return f.Fields.AsReadOnly();
     }
 
@@ -2089,10 +2087,10 @@ namespace DortaVo.Traffic.Middleware.Protocols
     /// <param name="newValue"></param>
     private void SetPayload(Packet newValue)
     {
-      Packet m_oldPayload = m_payload;
+      Packet oldPayload = m_payload;
       m_payload = newValue;
-      if (m_oldPayload != null && m_oldPayload.m_parent == this)
-        m_oldPayload.m_parent = null;
+      if (oldPayload != null && oldPayload.m_parent == this)
+        oldPayload.m_parent = null;
       if (m_payload != null)
         m_payload.m_parent = this;
     }

@@ -222,7 +222,7 @@ namespace DortaVo.Traffic.Middleware.Protocols {
                 }
                 // go by expansion order
                 for (int i = 0; i < fields.Count; i++) {
-                    Field f = fields[i] as Field;
+                    Field f = fields[i];
                     if (f.InternalValueSequence != null) {
                         ret.Add(new ProtocolDifference(m_fields[i].Id, f.InternalValueSequence));
                     }
@@ -298,7 +298,7 @@ namespace DortaVo.Traffic.Middleware.Protocols {
                 }
                 // dynamic tracking
                 else if (diff.Id == ProtocolDifference.FieldTrackerId) {
-                    DynamicFieldTracker tracker; ;
+                    DynamicFieldTracker tracker;
                     if (ret.DynamicFieldTrackers.TryGetValue(diff.SubId, out tracker)) {
                         tracker.m_tracker = diff.Value;
                     }

@@ -876,8 +876,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
                          */
                         if (element.Name == "lookup")
                         {
-                            XmlElement lookup = node as XmlElement;
-                            String valString = TmpGUILib.IxXmlNode.Intern(lookup.GetAttribute("value"));
+                            String valString = TmpGUILib.IxXmlNode.Intern(element.GetAttribute("value"));
                             if (valString != String.Empty)
                             {
                                 int val = 0;
@@ -892,7 +891,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
                                 }
                                 if (true == parseResult)
                                 {
-                                    m_lookupValues.Add(TmpGUILib.IxXmlNode.Intern(lookup.GetAttribute("lookupName")), val);
+                                    m_lookupValues.Add(TmpGUILib.IxXmlNode.Intern(element.GetAttribute("lookupName")), val);
                                 }
                             }
                         }

@@ -7,7 +7,7 @@ using DortaVo.Shared;
 
 namespace DortaVo.Traffic.Middleware.Protocols
 {
-	public class TranslatorTag : DortaVo.Traffic.Middleware.Protocols.FieldStruct
+	public class TranslatorTag : FieldStruct
 	{
 		private TmpGUILib.IxXmlNode m_innerXml = null;
 		private Dictionary<string, string> m_attributes = new Dictionary<string,string>();
@@ -41,7 +41,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 				m_innerXml = null;
 				base._Load(root, options);
 				m_attributes.Clear();
-				foreach (DictionaryEntry attribute in (IEnumerable)root.Attributes)
+				foreach (DictionaryEntry attribute in root.Attributes)
 					m_attributes[(string)attribute.Key] = (string)attribute.Value;
 
 				if (Fields.Count == 0 && root.FirstChild != null)
@@ -66,7 +66,7 @@ namespace DortaVo.Traffic.Middleware.Protocols
 
                 ret.SetAttribute(XmlConstants.AttrNodeId, XmlConvert.ToString(Id));
 
-				foreach (DortaVo.Traffic.Middleware.Protocols.FieldBase field in Fields)
+				foreach (FieldBase field in Fields)
 				{
 					ret.AddChildInBack(field.Save(options));
 				}

@@ -5,7 +5,7 @@ using TmpGUILib;
 
 namespace DortaVo.Traffic.Middleware.Protocols
 {
-    public class TranslatorTagInfo : DortaVo.Traffic.Middleware.Protocols.FieldStructInfo
+    public class TranslatorTagInfo : FieldStructInfo
     {
         private TmpGUILib.IxXmlNode m_innerXml = null;
         private Dictionary<string, string> m_attributes = new Dictionary<string, string>();

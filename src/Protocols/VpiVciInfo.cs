@@ -4,7 +4,7 @@ using DortaVo.Shared;
 
 namespace DortaVo.Traffic.Middleware.Protocols
 {
-    public class VpiVciInfo : DortaVo.Traffic.Middleware.Protocols.FieldInfo
+    public class VpiVciInfo : FieldInfo
     {
         private Boolean m_vpi = false;
 
